@@ -25,7 +25,7 @@ internal sealed class KeyboardHook : IDisposable
         // Thread id 0 makes this low-level hook system-wide. The callback runs on this thread,
         // which needs a message loop.
         hook = SetWindowsHookEx(WH_KEYBOARD_LL, callback, GetModuleHandle(module.ModuleName), 0);
-        if (hook == nint.Zero) throw new System.ComponentModel.Win32Exception();
+        if (hook == IntPtr.Zero) throw new System.ComponentModel.Win32Exception();
     }
 
     private nint Handle(int code, nint message, nint data)
@@ -45,10 +45,10 @@ internal sealed class KeyboardHook : IDisposable
 
     public void Dispose()
     {
-        if (hook != nint.Zero)
+        if (hook != IntPtr.Zero)
         {
             UnhookWindowsHookEx(hook);
-            hook = nint.Zero;
+            hook = IntPtr.Zero;
         }
     }
 
