@@ -227,8 +227,10 @@ internal sealed class MainForm : Form
     static void OpenUrl(string u){Process.Start(new ProcessStartInfo(u){UseShellExecute=true});}
     /// <summary>
     /// The hotkey is unregistered while the handle still exists, before base.Dispose destroys it.
+    /// A closed form is disposed again by Application.Exit and the using in Main; only the first
+    /// dispose cleans up.
     /// </summary>
-    protected override void Dispose(bool d){if(d){UnregisterHotKey(Handle,HotkeyId);hook.Dispose();audio.Dispose();tray.Dispose();}base.Dispose(d);}
+    protected override void Dispose(bool d){if(d&&!IsDisposed){UnregisterHotKey(Handle,HotkeyId);hook.Dispose();audio.Dispose();tray.Dispose();}base.Dispose(d);}
     static TabPage Page(string t,Control c){TabPage p=new(t){BackColor=Color.White};c.Dock=DockStyle.Fill;p.Controls.Add(c);return p;}
     static FlowLayoutPanel Stack()=>new(){Dock=DockStyle.Fill,Padding=new(28),FlowDirection=FlowDirection.TopDown,WrapContents=false,AutoScroll=true};
     static Label Heading(string v)=>new(){Text=v,Font=new("Segoe UI",15,FontStyle.Bold),AutoSize=true,Margin=new(0,10,0,8)};
