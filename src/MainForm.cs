@@ -173,10 +173,10 @@ internal sealed class MainForm : Form
         // Each control gets its own list copy, because controls bound to the same list share one
         // currency position and would move each other's selection. Clearing DataSource first
         // forces a rebind.
-        installed=store.LoadAll().OrderBy(x=>x.ToString()).ToList();packPicker.DataSource=null;packPicker.DataSource=installed.ToList();packList.DataSource=null;packList.DataSource=installed.ToList();
+        var saved=settings.SelectedPackId;installed=store.LoadAll().OrderBy(x=>x.ToString()).ToList();packPicker.DataSource=null;packPicker.DataSource=installed.ToList();packList.DataSource=null;packList.DataSource=installed.ToList();
         // If the saved pack is gone, the first pack by name is used. Once the picker handler is
         // attached, that fallback is also saved as the new selection.
-        var selected=installed.FirstOrDefault(x=>x.Config.Id==settings.SelectedPackId)??installed.FirstOrDefault();if(selected!=null)packPicker.SelectedItem=selected;UpdateState();
+        var selected=installed.FirstOrDefault(x=>x.Config.Id==saved)??installed.FirstOrDefault();if(selected!=null)packPicker.SelectedItem=selected;UpdateState();
     }
     void SelectPack(InstalledPack? p)
     {
