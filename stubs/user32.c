@@ -64,7 +64,7 @@ typedef struct Worker {
     HookProc proc;
     Window hwnd;
     int id, keycode;
-    unsigned int mods;
+    long lparam;
     struct Worker *next;
 } Worker;
 
@@ -159,7 +159,7 @@ static void *hotkey_thread(void *arg)
         msg.xclient.data.l[0] = (long)w->hwnd;
         msg.xclient.data.l[1] = 0x0312; /* WM_HOTKEY */
         msg.xclient.data.l[2] = w->id;
-        msg.xclient.data.l[3] = (long)(w->mods | ((unsigned)w->keycode << 16));
+        msg.xclient.data.l[3] = w->lparam;
         XSendEvent(w->dpy, w->hwnd, False, NoEventMask, &msg);
         XFlush(w->dpy);
     }
@@ -174,7 +174,7 @@ int RegisterHotKey(void *hwnd, int id, unsigned int modifiers, unsigned int vk)
     w->hwnd = (Window)hwnd;
     w->id = id;
     w->keycode = XKeysymToKeycode(w->dpy, s);
-    w->mods = modifiers & 0xF;
+    w->lparam = (long)((modifiers & 0xF) | (vk << 16)); /* as WM_HOTKEY's: modifiers, then the key */
     /* MOD_ALT, MOD_CONTROL, MOD_SHIFT and MOD_WIN as X modifier masks. */
     unsigned int x = (modifiers & 1 ? Mod1Mask : 0) | (modifiers & 2 ? ControlMask : 0)
         | (modifiers & 4 ? ShiftMask : 0) | (modifiers & 8 ? Mod4Mask : 0);
