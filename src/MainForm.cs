@@ -57,7 +57,7 @@ internal sealed class MainForm : Form
         // recursing. The box shows the state read back from the registry, so a failed write makes
         // it snap back.
         launchAtLogin.CheckedChanged+=(_,_)=>{if(startupSync)return;startupSync=true;SetStartup(launchAtLogin.Checked);bool actual=StartupEnabled();settings.LaunchAtLogin=actual;settings.LaunchAtLoginConfigured=true;Save();launchAtLogin.Checked=actual;startupSync=false;};
-        FormClosing+=Closing;
+        FormClosing+=HideToTrayOnClose;
         // Pack files passed on the command line are imported after the UI exists, because Import
         // shows dialogs and selects the new pack.
         foreach(var p in args.Where(x=>x.EndsWith(".booomkeys",StringComparison.OrdinalIgnoreCase)))Import(p);
@@ -140,7 +140,7 @@ internal sealed class MainForm : Form
     void ConfigureTray()
     {
         // Quit hides the icon first so it does not linger in the tray. Application.Exit closes
-        // with ApplicationExitCall, which Closing does not cancel.
+        // with ApplicationExitCall, which HideToTrayOnClose does not cancel.
         tray.Icon=Icon??SystemIcons.Application;var menu=new ContextMenuStrip();menu.Items.Add(L("打开 BooomKeys","Open BooomKeys","BooomKeys を開く","BooomKeys 열기","Abrir BooomKeys","Ouvrir BooomKeys","BooomKeys öffnen"),null,(_,_)=>ShowWindow());menu.Items.Add(L("启用/暂停键盘音效","Enable/Pause sounds","キー音を有効/一時停止","소리 켜기/일시정지","Activar/Pausar sonidos","Activer/Mettre en pause les sons","Klänge aktivieren/pausieren"),null,(_,_)=>enabled.Checked=!enabled.Checked);menu.Items.Add(L("重新扫描音效包","Rescan sound packs","サウンドパックを再スキャン","사운드 팩 다시 검색","Volver a escanear paquetes de sonido","Relancer l'analyse des packs de sons","Soundpacks erneut scannen"),null,(_,_)=>RefreshPacks());menu.Items.Add(new ToolStripSeparator());menu.Items.Add(L("退出","Quit","終了","종료","Salir","Quitter","Beenden"),null,(_,_)=>{tray.Visible=false;Application.Exit();});tray.ContextMenuStrip=menu;
         tray.DoubleClick+=(_,_)=>ShowWindow();
     }
@@ -204,7 +204,7 @@ internal sealed class MainForm : Form
     /// Only a user close is turned into hide-to-tray. Shutdown, Application.Exit and other reasons
     /// close normally.
     /// </summary>
-    void Closing(object? s,FormClosingEventArgs e){if(e.CloseReason==CloseReason.UserClosing&&minimizeToTray.Checked){e.Cancel=true;Hide();tray.ShowBalloonTip(1200,"BooomKeys",L("BooomKeys 仍在右下角运行。","BooomKeys is still running in the system tray.","BooomKeys は引き続きシステムトレイで実行中です。","BooomKeys는 시스템 트레이에서 계속 실행 중입니다.","BooomKeys sigue ejecutándose en la bandeja del sistema.","BooomKeys reste actif dans la barre des tâches.","BooomKeys läuft weiter im System-Tray."),ToolTipIcon.Info);}}
+    void HideToTrayOnClose(object? s,FormClosingEventArgs e){if(e.CloseReason==CloseReason.UserClosing&&minimizeToTray.Checked){e.Cancel=true;Hide();tray.ShowBalloonTip(1200,"BooomKeys",L("BooomKeys 仍在右下角运行。","BooomKeys is still running in the system tray.","BooomKeys は引き続きシステムトレイで実行中です。","BooomKeys는 시스템 트레이에서 계속 실행 중입니다.","BooomKeys sigue ejecutándose en la bandeja del sistema.","BooomKeys reste actif dans la barre des tâches.","BooomKeys läuft weiter im System-Tray."),ToolTipIcon.Info);}}
     /// <summary>
     /// Only checks that the value exists, not that it points to this executable.
     /// </summary>
