@@ -21,7 +21,7 @@ internal sealed class AudioEngine : IDisposable
         // With ReadFully, the mixer returns silence when it has no inputs, so the output never
         // stops between keys.
         mixer = new MixingSampleProvider(WaveFormat.CreateIeeeFloatWaveFormat(44100, 2)) { ReadFully = true };
-        output.Init(new SoftLimiter(mixer));
+        output.Init(new HardLimiter(mixer));
         output.Play();
     }
 
@@ -139,7 +139,7 @@ internal sealed class AudioEngine : IDisposable
         }
     }
 
-    private sealed class SoftLimiter(ISampleProvider source) : ISampleProvider
+    private sealed class HardLimiter(ISampleProvider source) : ISampleProvider
     {
         private ISampleProvider source = source;
         public WaveFormat WaveFormat => source.WaveFormat;
